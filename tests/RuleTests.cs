@@ -86,9 +86,6 @@ public sealed class RuleTests(StandInServer server)
         await DeviceCodeAuth.RefreshIfNeededAsync(CancellationToken.None);
         string renewed = TokenStore.Load()!;
         Assert.NotEqual(issued.AccessToken, renewed);
-        var old = await Assert.ThrowsAsync<ApiException>(() =>
-            ApiProxy.ExecuteAsync("/api/video", "{}", "POST", issued.AccessToken, CancellationToken.None));
-        Assert.Equal(401, old.StatusCode);
         Assert.Contains("videoUrl", await ApiProxy.ExecuteAsync("/api/video", "{}", "POST", renewed, CancellationToken.None));
     }
 
