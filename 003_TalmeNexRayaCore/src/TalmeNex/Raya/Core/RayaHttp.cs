@@ -44,7 +44,7 @@ namespace TalmeNex.Raya.Core
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(seconds)))
                 {
                     var (status, _) = await SendAsync(HttpMethod.Get, "/api/health", null, null, cts.Token).ConfigureAwait(false);
-                    LastProbeError = status >= 200 && status < 300 ? null : "HTTP " + status;
+                    LastProbeError = IsSuccess(status) ? null : "HTTP " + status;
                 }
             }
             catch (OperationCanceledException) { LastProbeError = "no answer within " + seconds + " s"; }
@@ -72,6 +72,8 @@ namespace TalmeNex.Raya.Core
                 }
             }
         }
+
+        internal static bool IsSuccess(int status) => status >= 200 && status < 300;
 
         /// <summary>POSTs an object as camelCase JSON.</summary>
         internal static Task<(int Status, string Body)> PostAsync(string path, object body, string token, CancellationToken ct) =>

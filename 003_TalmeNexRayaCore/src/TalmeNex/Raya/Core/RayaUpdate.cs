@@ -29,7 +29,7 @@ namespace TalmeNex.Raya.Core
 
             var (status, body) = await RayaHttp.SendAsync(HttpMethod.Get, "/api/updates/" + Uri.EscapeDataString(hostSlug),
                 null, null, ct).ConfigureAwait(false);
-            if (status < 200 || status >= 300) { return null; }
+            if (!RayaHttp.IsSuccess(status)) { return null; }
             UpdateInfo info = JsonSerializer.Deserialize<UpdateInfo>(body, RayaHttp.Json);
             if (info == null || !IsNewer(info.Version, currentVersion)) { return null; }
             return info.Version == RayaFiles.Read(hostSlug + "-skip.txt")?.Trim() ? null : info;

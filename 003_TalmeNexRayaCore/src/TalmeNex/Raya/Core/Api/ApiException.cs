@@ -11,5 +11,9 @@ namespace TalmeNex.Raya.Core.Api
         {
             StatusCode = statusCode;
         }
+
+        /// <summary>From a failed answer: its "error" text, else the status.</summary>
+        internal static ApiException From(int statusCode, string body) =>
+            new ApiException(statusCode, RayaHttp.Field(body, "error") ?? "HTTP " + statusCode);
     }
 }

@@ -19,8 +19,7 @@ namespace TalmeNex.Raya.Core.Api
         {
             var httpMethod = new HttpMethod(string.IsNullOrEmpty(method) ? "POST" : method.ToUpperInvariant());
             var (status, body) = await RayaHttp.SendAsync(httpMethod, endpoint, bodyJson, token, ct).ConfigureAwait(false);
-            if (status < 200 || status >= 300)
-                throw new ApiException(status, RayaHttp.Field(body, "error") ?? "HTTP " + status);
+            if (!RayaHttp.IsSuccess(status)) { throw ApiException.From(status, body); }
             return body;
         }
     }

@@ -32,7 +32,7 @@ namespace TalmeNex.Raya.Core.Auth
         public static async Task<bool> LoginAsync(string deviceName, CancellationToken ct)
         {
             var (status, body) = await RayaHttp.PostAsync("/api/auth/device", new { device = deviceName }, null, ct).ConfigureAwait(false);
-            if (status < 200 || status >= 300) { throw new Api.ApiException(status, RayaHttp.Field(body, "error") ?? "HTTP " + status); }
+            if (!RayaHttp.IsSuccess(status)) { throw Api.ApiException.From(status, body); }
             using (JsonDocument doc = JsonDocument.Parse(body))
             {
                 JsonElement root = doc.RootElement;
@@ -48,7 +48,7 @@ namespace TalmeNex.Raya.Core.Auth
                 {
                     await Task.Delay(TimeSpan.FromSeconds(interval), ct).ConfigureAwait(false);
                     (status, body) = await RayaHttp.PostAsync("/api/auth/token", new { deviceCode }, null, ct).ConfigureAwait(false);
-                    if (status >= 200 && status < 300) { return SaveTokens(body); }
+                    if (RayaHttp.IsSuccess(status)) { return SaveTokens(body); }
                     if (RayaHttp.Field(body, "error") != "authorization_pending") { return false; }
                 }
                 return false;
@@ -68,7 +68,7 @@ namespace TalmeNex.Raya.Core.Auth
                     return;
                 var (status, body) = await RayaHttp.PostAsync("/api/auth/refresh", new { refreshToken = tokens.RefreshToken }, null, ct)
                     .ConfigureAwait(false);
-                if (status >= 200 && status < 300) { SaveTokens(body); }
+                if (RayaHttp.IsSuccess(status)) { SaveTokens(body); }
             }
             catch { /* best effort */ }
         }
