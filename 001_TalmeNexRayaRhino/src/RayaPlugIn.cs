@@ -164,14 +164,14 @@ namespace TalmeNex.Raya.Rhino
             var dispatcher = Dispatcher.CurrentDispatcher;
             // The continuation runs on a pool thread, so the prompt is marshalled back to the
             // captured dispatcher.
-            RayaUpdate.CheckAsync("rhino", RayaVersion.Value, CancellationToken.None).ContinueWith(t =>
+            RayaUpdate.CheckAsync(RayaVersion.HostSlug, RayaVersion.Value, CancellationToken.None).ContinueWith(t =>
             {
                 UpdateInfo info = null;
                 try { info = t.Result; } catch { /* best effort */ }
                 // Null or a faulted task means no prompt is shown.
                 if (info == null) { return; }
                 dispatcher.BeginInvoke((Action)(() => UpdatePrompt.Show(
-                    info, "rhino", RayaVersion.Value, CurrentLanguage, _window, (Action<System.Windows.Window>)null)));
+                    info, RayaVersion.HostSlug, RayaVersion.Value, CurrentLanguage, _window)));
             }, TaskScheduler.Default);
         }
 
