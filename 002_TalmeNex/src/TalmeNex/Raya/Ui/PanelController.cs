@@ -18,11 +18,11 @@ namespace TalmeNex.Raya.Ui
         private readonly PanelHostOptions _options;
         private readonly PanelBridge _bridge;
 
-        private System.Windows.Threading.DispatcherTimer _heartbeat;
+        private System.Windows.Threading.DispatcherTimer _loadTimer;
         private bool _panelReady;
         private bool _disposed;
 
-        private static readonly TimeSpan HeartbeatTimeout = TimeSpan.FromSeconds(5);
+        private static readonly TimeSpan LoadTimeout = TimeSpan.FromSeconds(5);
 
         /// <summary>Set by RayaPanelWindow — host reaction to the panel's "Log out" link.</summary>
         public Action OnLogoutRequested { get; set; }
@@ -45,7 +45,7 @@ namespace TalmeNex.Raya.Ui
                     _panelReady = true;
                     // Stopping the timer together with setting the flag keeps a late tick from
                     // replacing a panel that is already up with the splash.
-                    StopHeartbeat();
+                    StopLoadTimer();
                 },
                 OnReloadRequested = () => Reload(),
                 OnLogoutRequested = () => OnLogoutRequested?.Invoke(),
@@ -86,8 +86,8 @@ namespace TalmeNex.Raya.Ui
             catch { }
         }
 
-        /// <summary>The panel-or-splash decision: Raya+ reachable → panel (with a heartbeat
-        /// timeout); otherwise the bridge-less offline splash. Navigation FAILURE and heartbeat
+        /// <summary>The panel-or-splash decision: Raya+ reachable → panel (with a load
+        /// timeout); otherwise the bridge-less offline splash. Navigation FAILURE and load
         /// TIMEOUT are the same outcome — see OnNavigationCompleted.</summary>
         public async System.Threading.Tasks.Task LoadPanelOrSplashAsync()
         {
@@ -95,7 +95,7 @@ namespace TalmeNex.Raya.Ui
             // Cleared before a new attempt so a panelReady left over from an earlier page cannot
             // suppress the new timeout.
             _panelReady = false;
-            StopHeartbeat();
+            StopLoadTimer();
 
             bool reachable = await RayaHttp.ReachableAsync(3);
             // Checked again after the await because the window may close during the up to 3 s
@@ -107,7 +107,7 @@ namespace TalmeNex.Raya.Ui
                 _core.Navigate(RayaConfig.PanelUrl(_options.HostVersion));
                 // Started after Navigate; if panelReady does not arrive within 5 s the splash
                 // replaces the page.
-                StartHeartbeat();
+                StartLoadTimer();
             }
             else
             {
@@ -138,7 +138,7 @@ namespace TalmeNex.Raya.Ui
             // "can't reach this page" — fall back to the same offline splash.
             if (e.IsSuccess)
                 return;
-            StopHeartbeat();
+            StopLoadTimer();
             _options.Write("navigation failed (" + e.WebErrorStatus + ") -> offline splash");
             ShowSplash();
         }
@@ -155,22 +155,22 @@ namespace TalmeNex.Raya.Ui
         // offline splash
         // ---------------------------------------------------------------------
 
-        private void StartHeartbeat()
+        private void StartLoadTimer()
         {
-            StopHeartbeat();
-            _heartbeat = new System.Windows.Threading.DispatcherTimer
+            StopLoadTimer();
+            _loadTimer = new System.Windows.Threading.DispatcherTimer
             {
-                Interval = HeartbeatTimeout
+                Interval = LoadTimeout
             };
-            _heartbeat.Tick += OnHeartbeatTick;
-            _heartbeat.Start();
+            _loadTimer.Tick += OnLoadTimerTick;
+            _loadTimer.Start();
         }
 
-        private void OnHeartbeatTick(object sender, EventArgs e)
+        private void OnLoadTimerTick(object sender, EventArgs e)
         {
             // One-shot: the timer is stopped on the first tick, so the splash is shown at most
             // once per load attempt.
-            StopHeartbeat();
+            StopLoadTimer();
             if (!_panelReady)
             {
                 _options.Write("no panelReady within timeout -> offline splash");
@@ -178,17 +178,17 @@ namespace TalmeNex.Raya.Ui
             }
         }
 
-        private void StopHeartbeat()
+        private void StopLoadTimer()
         {
-            if (_heartbeat == null)
+            if (_loadTimer == null)
                 return;
             try
             {
-                _heartbeat.Stop();
-                _heartbeat.Tick -= OnHeartbeatTick;
+                _loadTimer.Stop();
+                _loadTimer.Tick -= OnLoadTimerTick;
             }
             catch { }
-            _heartbeat = null;
+            _loadTimer = null;
         }
 
         public void Dispose()
@@ -198,7 +198,7 @@ namespace TalmeNex.Raya.Ui
             // Set first so a Reload or a pending probe that resumes later returns early instead of
             // navigating a WebView being torn down.
             _disposed = true;
-            StopHeartbeat();
+            StopLoadTimer();
             try { _core.NavigationStarting -= OnNavigationStarting; } catch { }
             try { _core.NavigationCompleted -= OnNavigationCompleted; } catch { }
             _bridge.Dispose();
