@@ -242,10 +242,6 @@ namespace TalmeNex.Raya.Ui
 
         private void HandleCaptureView()
         {
-            // The hook may call deliver later and from any thread; SendCapture goes through Exec,
-            // which marshals to the dispatcher.
-            Action<string, string> deliver = SendCapture;
-
             if (_options.CaptureRequested == null)
             {
                 _options.Write("captureView with no CaptureRequested hook");
@@ -257,7 +253,9 @@ namespace TalmeNex.Raya.Ui
 
             try
             {
-                _options.CaptureRequested(deliver);
+                // The hook may answer later and from any thread; SendCapture goes through Exec,
+                // which marshals to the dispatcher.
+                _options.CaptureRequested(SendCapture);
             }
             catch (Exception ex)
             {
